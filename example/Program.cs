@@ -13,8 +13,42 @@ static class Program
 {
     static void Main(string[] args)
     {
+        // The game's fonts: a dynamic one, loaded first, with an old static Thai font that holds
+        // standard Thai and the presentation forms as its fallback.
+        var gameFont = new TMP_FontAsset("Game SDF", AtlasPopulationMode.Dynamic);
+        var thai = Enumerable.Range(0x0E01, 0x0E4E - 0x0E01 + 1).Concat(Enumerable.Range(0xF700, 27));
+        gameFont.fallbackFontAssetTable = new List<TMP_FontAsset>
+        {
+            new TMP_FontAsset("Old Thai SDF", AtlasPopulationMode.Static, new string(thai.Select(c => (char)c).ToArray()))
+        };
+        Text("english", gameFont).text = "Hello";
+        Text("thai", gameFont).text = "น้ำใจไม่ตื่นเต้น";
+        Text("pua-string", gameFont).text = "ที\uF70Aนี\uF70A";
+        Text("pua-builder", gameFont).SetText(new StringBuilder("เป\uF712นได\uF70B"));
+        Text("pua-chars", gameFont).SetCharArray("ก\uF710บน\uF70Bำ".ToCharArray(), 0, 6);
+        for (int i = 0; i < args.Length; i++) Text("arg" + i, gameFont).text = args[i];
+
         new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+        Run(8f);
+        // Loaded after a few rounds: a second font and a text in it.
+        Text("title", new TMP_FontAsset("Title SDF", AtlasPopulationMode.Dynamic)).text = "สวัสดีปีใหม่";
         Run(62f);
+
+        foreach (var t in Resources.FindObjectsOfTypeAll<TMP_Text>())
+            Console.WriteLine($"text '{t.name}' [{string.Join(",", t.fontFeatures)}]: " + string.Join(" ",
+                t.textInfo.characterInfo.Select(c => $"{(int)c.character:X4}@{c.fontAsset?.name}")));
+        Console.WriteLine($"global fallbacks: [{Names(TMP_Settings.fallbackFontAssets)}]");
+        foreach (var f in Resources.FindObjectsOfTypeAll<TMP_FontAsset>())
+            Console.WriteLine($"font '{f.name}' fallbacks: [{Names(f.fallbackFontAssetTable)}]");
+    }
+
+    static string Names(List<TMP_FontAsset> fonts) => string.Join(", ", fonts?.Select(f => f.name) ?? new string[0]);
+
+    static TMP_Text Text(string name, TMP_FontAsset font)
+    {
+        var t = new GameObject(name).AddComponent<TMP_Text>();
+        t.font = font;
+        return t;
     }
 
     // Half-second frames until the clock reaches the given time.
