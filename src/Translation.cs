@@ -159,6 +159,24 @@ namespace DiscountyThai
         }
     }
 
+    // Serves the Thai line in place of the runner's English one.
+    [HarmonyPatch(typeof(DialogueRunner), "GetLocalizedText")]
+    static class Patch_GetLocalizedText
+    {
+        static bool Prefix(DialogueRunner __instance, Line line, ref string __result)
+        {
+            // Returning false skips the original, so the English path doesn't run. On an error the
+            // original runs as usual.
+            try
+            {
+                if (!YarnLines.TryGet(__instance, line, out var text)) return true;
+                __result = text;
+                return false;
+            }
+            catch (Exception e) { Plugin.L.LogError("GetLocalizedText: " + e); return true; }
+        }
+    }
+
     // Replaces the speaker name shown in the dialogue name label.
     [HarmonyPatch(typeof(DialogueNameLabelUI), "SetNameLabel")]
     static class Patch_SetNameLabel

@@ -9,7 +9,7 @@ public class StartTests
         string dir = null;
         var output = Host.Run(d => dir = d);
         Assert.Contains("patches applied", output);
-        Assert.Contains("loaded 2 Thai lines from th.json (replacing locale 'en')", output);
+        Assert.Contains("loaded 3 Thai lines from th.json (replacing locale 'en')", output);
         Assert.Contains("loaded 2 Thai dialogue lines from th_yarn.json", output);
         Assert.Contains("[  3.0s Info   :Discounty Thai] [DiscountyThai] Mali font asset created", output);
         Assert.Contains("ReplaceLocale = en",

@@ -56,9 +56,9 @@ public class TextTests
     [Fact]
     public void MarkFeaturesReachOldAndNewTexts()
     {
-        // Seven texts exist before the start; the title text, made at 8 s, gets them on creation.
+        // Nine texts exist before the start; the title text, made at 8 s, gets them on creation.
         Assert.Single(Regex.Matches(Output, "mark/mkmk enabled"));
-        Assert.Contains("[  3.0s Info   :Discounty Thai] [DiscountyThai] mark/mkmk enabled on 7 text component(s)", Output);
+        Assert.Contains("[  3.0s Info   :Discounty Thai] [DiscountyThai] mark/mkmk enabled on 9 text component(s)", Output);
         Assert.All(Regex.Matches(Output, @"^text '.*?' \[(.*?)\]", RegexOptions.Multiline),
             m => Assert.Equal("kern,liga,mark,mkmk", m.Groups[1].Value));
         Assert.Contains("diag: getFontFeaturesAtRuntime=True", Output);
