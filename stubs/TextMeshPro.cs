@@ -101,9 +101,9 @@ namespace TMPro
     {
         public static TMP_Settings instance { get; } = new TMP_Settings();
 
-        private List<TMP_FontAsset> m_fallbackFontAssets;
+        private List<TMP_FontAsset> m_fallbackFontAssets = null;
         private List<OTL_FeatureTag> m_fontFeatures = new List<OTL_FeatureTag> { OTL_FeatureTag.kern, OTL_FeatureTag.liga };
-        private bool m_GetFontFeaturesAtRuntime;
+        private bool m_GetFontFeaturesAtRuntime = false;
 
         public static List<TMP_FontAsset> fallbackFontAssets => instance.m_fallbackFontAssets;
 

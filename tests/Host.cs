@@ -4,9 +4,10 @@ using System.IO;
 
 // Starts the example, the stand-in host, as its own process in a fresh copy of the build output,
 // so every run has its own config file and data files and the plugin starts once, as in the game.
+// prepare and inspect get that folder before and after the run.
 static class Host
 {
-    public static string Run(Action<string> prepare = null, params string[] args)
+    public static string Run(Action<string> prepare = null, Action<string> inspect = null, params string[] args)
     {
         var dir = Directory.CreateTempSubdirectory("discounty-thai-").FullName;
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
@@ -18,6 +19,8 @@ static class Host
         using var process = Process.Start(start);
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
+        inspect?.Invoke(dir);
+        Directory.Delete(dir, true);
         return output;
     }
 }

@@ -6,14 +6,14 @@ public class StartTests
     [Fact]
     public void PluginStartsInTheHostAndWritesItsConfig()
     {
-        string dir = null;
-        var output = Host.Run(d => dir = d);
+        string config = null;
+        var output = Host.Run(inspect: d =>
+            config = File.ReadAllText(Path.Combine(d, "BepInEx", "config", "selbevik.discounty.thai.cfg")));
         Assert.Contains("patches applied", output);
         Assert.Contains("loaded 3 Thai lines from th.json (replacing locale 'en')", output);
         Assert.Contains("loaded 2 Thai dialogue lines from th_yarn.json", output);
         Assert.Contains("[  3.0s Info   :Discounty Thai] [DiscountyThai] Mali font asset created", output);
-        Assert.Contains("ReplaceLocale = en",
-            File.ReadAllText(Path.Combine(dir, "BepInEx", "config", "selbevik.discounty.thai.cfg")));
+        Assert.Contains("ReplaceLocale = en", config);
     }
 
     [Fact]

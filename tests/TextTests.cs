@@ -7,7 +7,7 @@ using Xunit;
 public class TextTests
 {
     const string Mali = "Mali SDF (DiscountyThai)";
-    static readonly string Output = Host.Run(null, "ที่นี่", "");
+    static readonly string Output = Host.Run(null, null, "ที่นี่", "");
 
     static string Line(string start) => Output.Split('\n').First(l => l.StartsWith(start)).TrimEnd();
 
