@@ -39,15 +39,11 @@ namespace UnityEngine.Localization.Tables
 {
     public class StringTable : Object
     {
-        private readonly Dictionary<long, StringTableEntry> _entries = new Dictionary<long, StringTableEntry>();
-
         public LocaleIdentifier LocaleIdentifier { get; set; }
         public string TableCollectionName { get; set; }
 
         public StringTableEntry AddEntry(long keyId, string localized) =>
-            _entries[keyId] = new StringTableEntry { Table = this, KeyId = keyId, m_Localized = localized };
-
-        public StringTableEntry GetEntry(long keyId) => _entries.TryGetValue(keyId, out var e) ? e : null;
+            new StringTableEntry { Table = this, KeyId = keyId, m_Localized = localized };
     }
 
     public class TableEntry

@@ -6,13 +6,6 @@ public class TranslationTests
 {
     static readonly string Output = Host.Run();
 
-    static string WithLocale(string locale) => Host.Run(d =>
-    {
-        Directory.CreateDirectory(Path.Combine(d, "BepInEx", "config"));
-        File.WriteAllText(Path.Combine(d, "BepInEx", "config", "selbevik.discounty.thai.cfg"),
-            $"[General]\nReplaceLocale = {locale}\n");
-    });
-
     [Fact]
     public void StringTableEntriesOfTheLocaleReadAsThai()
     {
@@ -41,7 +34,12 @@ public class TranslationTests
     [Fact]
     public void OnlyTheConfiguredLocaleIsReplaced()
     {
-        var output = WithLocale("fr");
+        var output = Host.Run(d =>
+        {
+            Directory.CreateDirectory(Path.Combine(d, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(d, "BepInEx", "config", "selbevik.discounty.thai.cfg"),
+                "[General]\nReplaceLocale = fr\n");
+        });
         Assert.Contains("loaded 3 Thai lines from th.json (replacing locale 'fr')", output);
         Assert.Contains("entry fr UI/1: LocalizedValue 'เริ่มเกม'", output);
         Assert.Contains("entry en UI/1: Value 'Start game'", output);
