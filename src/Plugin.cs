@@ -20,7 +20,7 @@ namespace DiscountyThai
     [BepInPlugin("selbevik.discounty.thai", "Discounty Thai", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
-        internal static ManualLogSource L;
+        internal static ManualLogSource Log;
         internal static string PluginDir;
         internal static TMP_FontAsset ThaiFont;
 
@@ -38,7 +38,7 @@ namespace DiscountyThai
 
         private void Awake()
         {
-            L = Logger;
+            Log = Logger;
             // Text and font files are looked up in the folder holding this plugin's DLL.
             PluginDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             // Both tables load before PatchAll below, so the patched getters find their data from
@@ -47,7 +47,7 @@ namespace DiscountyThai
             YarnLines.Load(Path.Combine(PluginDir, "th_yarn.json"));
 
             new Harmony("selbevik.discounty.thai").PatchAll(typeof(Plugin).Assembly);
-            L.LogInfo("[DiscountyThai] patches applied");
+            Log.LogInfo("[DiscountyThai] patches applied");
 
             var go = new GameObject("DiscountyThai") { hideFlags = HideFlags.HideAndDontSave };
             DontDestroyOnLoad(go);
@@ -76,9 +76,9 @@ namespace DiscountyThai
                 // Thai text is rebuilt only when a chain or the feature records changed, so quiet
                 // rounds don't remesh everything.
                 if (n > 0 || featuresGrew) RefreshThaiText();
-                if (n > 0) L.LogInfo($"[DiscountyThai] fallback chains updated on {n} font asset(s)");
+                if (n > 0) Log.LogInfo($"[DiscountyThai] fallback chains updated on {n} font asset(s)");
                 if (r > 0 && rounds <= 5)
-                    L.LogInfo($"[DiscountyThai] mark/mkmk enabled on {r} text component(s)");
+                    Log.LogInfo($"[DiscountyThai] mark/mkmk enabled on {r} text component(s)");
                 // Rounds are about 2 seconds apart, so these land roughly 4, 18 and 58 seconds
                 // after the first round.
                 if (rounds == 3 || rounds == 10 || rounds == 30) LogDiagnostics();
@@ -91,13 +91,13 @@ namespace DiscountyThai
             try
             {
                 string path = Path.Combine(PluginDir, FontFile);
-                if (!File.Exists(path)) { L.LogError("font missing: " + path); return; }
+                if (!File.Exists(path)) { Log.LogError("font missing: " + path); return; }
                 // Dynamic asset from the file: face 0, sampling size 90, padding 9 (10% of the
                 // size), SDFAA, 1024x1024 atlas.
                 var fa = TMP_FontAsset.CreateFontAsset(
                     path, 0, 90, 9,
                     UnityEngine.TextCore.LowLevel.GlyphRenderMode.SDFAA, 1024, 1024);
-                if (fa == null) { L.LogWarning("CreateFontAsset returned null"); return; }
+                if (fa == null) { Log.LogWarning("CreateFontAsset returned null"); return; }
                 fa.name = "Mali SDF (DiscountyThai)";
                 // Without this the asset reads no GPOS mark records, and mark/mkmk would have
                 // nothing to apply.
@@ -115,9 +115,9 @@ namespace DiscountyThai
                 }
                 // Index 0 makes the Thai font the first global fallback consulted.
                 if (!list.Contains(fa)) list.Insert(0, fa);
-                L.LogInfo("[DiscountyThai] Mali font asset created");
+                Log.LogInfo("[DiscountyThai] Mali font asset created");
             }
-            catch (Exception e) { L.LogError("CreateThaiFont: " + e); }
+            catch (Exception e) { Log.LogError("CreateThaiFont: " + e); }
         }
 
         private static bool IsOldThaiFont(TMP_FontAsset fa)
@@ -158,7 +158,7 @@ namespace DiscountyThai
                     StripThai(f);
                     n++;
                 }
-                catch (Exception e) { L.LogError($"RewireFallbacks {f.name}: {e}"); }
+                catch (Exception e) { Log.LogError($"RewireFallbacks {f.name}: {e}"); }
             }
             return n;
         }
@@ -180,7 +180,7 @@ namespace DiscountyThai
                     if (IsThaiOrPua(k)) { look.Remove(k); hidden++; }
             // Only lookup-table removals are counted.
             if (hidden > 0)
-                L.LogInfo($"[DiscountyThai] '{fa.name}': hid {hidden} Thai/PUA glyphs from another font");
+                Log.LogInfo($"[DiscountyThai] '{fa.name}': hid {hidden} Thai/PUA glyphs from another font");
         }
 
         internal static void EnableMarkFeatures(List<OTL_FeatureTag> features)
@@ -236,7 +236,7 @@ namespace DiscountyThai
                     ?.Invoke(ThaiFont, null);
                 return true;
             }
-            catch (Exception e) { L.LogError("ReimportFontFeatures: " + e); return false; }
+            catch (Exception e) { Log.LogError("ReimportFontFeatures: " + e); return false; }
         }
 
         // ForceMeshUpdate on every text component that contains Thai.
@@ -289,11 +289,11 @@ namespace DiscountyThai
         {
             try
             {
-                L.LogInfo($"[DiscountyThai] diag: getFontFeaturesAtRuntime={TMP_Settings.getFontFeaturesAtRuntime}");
+                Log.LogInfo($"[DiscountyThai] diag: getFontFeaturesAtRuntime={TMP_Settings.getFontFeaturesAtRuntime}");
                 if (ThaiFont != null)
                 {
                     var t = ThaiFont.fontFeatureTable;
-                    L.LogInfo($"[DiscountyThai] diag: ThaiFont glyphs={ThaiFont.glyphTable?.Count} " +
+                    Log.LogInfo($"[DiscountyThai] diag: ThaiFont glyphs={ThaiFont.glyphTable?.Count} " +
                               $"markToBase={t?.MarkToBaseAdjustmentRecords?.Count ?? -1} " +
                               $"markToMark={t?.MarkToMarkAdjustmentRecords?.Count ?? -1}");
                 }
@@ -312,13 +312,13 @@ namespace DiscountyThai
                             owners.Add(kv.Value?.textAsset != null ? kv.Value.textAsset.name : "null");
                         }
                     if (owners.Count > 0)
-                        L.LogInfo($"[DiscountyThai] diag   '{fa.name}' Thai entries owned by [" + string.Join(", ", owners) +
+                        Log.LogInfo($"[DiscountyThai] diag   '{fa.name}' Thai entries owned by [" + string.Join(", ", owners) +
                                   "] src=" + fa.sourceFontFile?.name);
                     var fallbacks = new List<string>();
                     if (fa.fallbackFontAssetTable != null)
                         foreach (var f in fa.fallbackFontAssetTable)
                             fallbacks.Add(f == null ? "null" : f.name);
-                    L.LogInfo($"[DiscountyThai] diag font '{fa.name}' mode={fa.atlasPopulationMode} " +
+                    Log.LogInfo($"[DiscountyThai] diag font '{fa.name}' mode={fa.atlasPopulationMode} " +
                               $"chars={fa.characterLookupTable?.Count} " +
                               $"thai={th} pua={pua} fallbacks=[{string.Join(", ", fallbacks)}]");
                 }
@@ -344,11 +344,11 @@ namespace DiscountyThai
                                     glyphFrom.Add((c.fontAsset != null ? c.fontAsset.name : "null") + "/" + ((int)c.character).ToString("X"));
                                 if (glyphFrom.Count >= 3) break;
                             }
-                        L.LogInfo($"[DiscountyThai] diag text font={t.font?.name} src={t.font?.sourceFontFile?.name} " +
+                        Log.LogInfo($"[DiscountyThai] diag text font={t.font?.name} src={t.font?.sourceFontFile?.name} " +
                                   $"obj={t.gameObject.name} '{Short(Normalize(txt))}' raw={((int)txt[0]).ToString("X")} glyphsFrom=[{string.Join(",", glyphFrom)}]");
                     }
                 }
-                L.LogInfo($"[DiscountyThai] diag: TMP_Text {haveMarks}/{total} have mark+mkmk, {thaiHits} contain Thai");
+                Log.LogInfo($"[DiscountyThai] diag: TMP_Text {haveMarks}/{total} have mark+mkmk, {thaiHits} contain Thai");
                 // Count Thai text components whose Thai glyphs come from a font other
                 // than the Thai font.
                 int foreign = 0;
@@ -365,16 +365,16 @@ namespace DiscountyThai
                         {
                             foreign++;
                             if (foreign <= 10)
-                                L.LogWarning($"[DiscountyThai] diag FOREIGN '{Short(Normalize(t.text))}' obj={t.gameObject.name} type={t.GetType().Name} font={t.font?.name} glyphFrom={(c.fontAsset != null ? c.fontAsset.name : "null")} " +
+                                Log.LogWarning($"[DiscountyThai] diag FOREIGN '{Short(Normalize(t.text))}' obj={t.gameObject.name} type={t.GetType().Name} font={t.font?.name} glyphFrom={(c.fontAsset != null ? c.fontAsset.name : "null")} " +
                                              $"mode={c.fontAsset?.atlasPopulationMode} active={t.isActiveAndEnabled}");
                             // One foreign glyph is enough, so each component is counted once.
                             break;
                         }
                     }
                 }
-                L.LogInfo($"[DiscountyThai] diag: {foreign} Thai text component(s) not using the mod's Thai font");
+                Log.LogInfo($"[DiscountyThai] diag: {foreign} Thai text component(s) not using the mod's Thai font");
             }
-            catch (Exception e2) { L.LogError("diag: " + e2); }
+            catch (Exception e2) { Log.LogError("diag: " + e2); }
         }
 
         private static string Short(string s)

@@ -45,9 +45,9 @@ namespace DiscountyThai
                     foreach (var e in t.Value) { d[long.Parse(e.Key)] = e.Value; n++; }
                     _th[t.Key] = d;
                 }
-                Plugin.L.LogInfo($"[DiscountyThai] loaded {n} Thai lines from th.json (replacing locale '{_locale.Value}')");
+                Plugin.Log.LogInfo($"[DiscountyThai] loaded {n} Thai lines from th.json (replacing locale '{_locale.Value}')");
             }
-            catch (Exception e) { Plugin.L.LogError("load th.json: " + e); }
+            catch (Exception e) { Plugin.Log.LogError("load th.json: " + e); }
         }
 
         /// <summary>
@@ -74,9 +74,9 @@ namespace DiscountyThai
                 e.Value = th;
                 // Logs the 1st replacement and every 500th after that.
                 if (++_applied == 1 || _applied % 500 == 0)
-                    Plugin.L.LogInfo($"[DiscountyThai] Thai applied to {_applied} entries");
+                    Plugin.Log.LogInfo($"[DiscountyThai] Thai applied to {_applied} entries");
             }
-            catch (Exception ex) { Plugin.L.LogError("Translation.Apply: " + ex); }
+            catch (Exception ex) { Plugin.Log.LogError("Translation.Apply: " + ex); }
             finally { _busy = false; }
         }
     }
@@ -118,11 +118,11 @@ namespace DiscountyThai
         {
             try
             {
-                if (!File.Exists(path)) { Plugin.L.LogWarning("th_yarn.json missing - dialogue stays English"); return; }
+                if (!File.Exists(path)) { Plugin.Log.LogWarning("th_yarn.json missing - dialogue stays English"); return; }
                 _th = JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(path));
-                Plugin.L.LogInfo($"[DiscountyThai] loaded {_th.Count} Thai dialogue lines from th_yarn.json");
+                Plugin.Log.LogInfo($"[DiscountyThai] loaded {_th.Count} Thai dialogue lines from th_yarn.json");
             }
-            catch (Exception e) { Plugin.L.LogError("load th_yarn.json: " + e); }
+            catch (Exception e) { Plugin.Log.LogError("load th_yarn.json: " + e); }
         }
 
         internal static string SpeakerName(string id)
@@ -154,7 +154,7 @@ namespace DiscountyThai
             // values.
             text = Yarn.Dialogue.ExpandFormatFunctions(th, runner.textLanguage);
             if (++_served == 1 || _served % 200 == 0)
-                Plugin.L.LogInfo($"[DiscountyThai] served {_served} Thai dialogue lines");
+                Plugin.Log.LogInfo($"[DiscountyThai] served {_served} Thai dialogue lines");
             return true;
         }
     }
@@ -173,7 +173,7 @@ namespace DiscountyThai
                 __result = text;
                 return false;
             }
-            catch (Exception e) { Plugin.L.LogError("GetLocalizedText: " + e); return true; }
+            catch (Exception e) { Plugin.Log.LogError("GetLocalizedText: " + e); return true; }
         }
     }
 
@@ -186,7 +186,7 @@ namespace DiscountyThai
             // The argument is replaced before the original runs. On an error the original still
             // runs with the id.
             try { text = YarnLines.SpeakerName(text); }
-            catch (Exception e) { Plugin.L.LogError("SetNameLabel: " + e); }
+            catch (Exception e) { Plugin.Log.LogError("SetNameLabel: " + e); }
         }
     }
 }
