@@ -374,7 +374,7 @@ namespace DiscountyThai
                 }
                 Log.LogInfo($"[DiscountyThai] diag: {foreign} Thai text component(s) not using the mod's Thai font");
             }
-            catch (Exception e2) { Log.LogError("diag: " + e2); }
+            catch (Exception e) { Log.LogError("diag: " + e); }
         }
 
         private static string Short(string s)
@@ -464,13 +464,13 @@ namespace DiscountyThai
     [HarmonyPatch(typeof(TMP_Text), "LoadDefaultSettings")]
     static class Patch_LoadDefaultSettings
     {
-        private static readonly FieldInfo F =
+        private static readonly FieldInfo ActiveFeatures =
             AccessTools.Field(typeof(TMP_Text), "m_ActiveFontFeatures");
         static void Postfix(TMP_Text __instance)
         {
             // Covers components created after the sweep, whose defaults would otherwise lack
             // mark/mkmk.
-            if (F?.GetValue(__instance) is List<OTL_FeatureTag> af) Plugin.EnableMarkFeatures(af);
+            if (ActiveFeatures?.GetValue(__instance) is List<OTL_FeatureTag> af) Plugin.EnableMarkFeatures(af);
         }
     }
 }
