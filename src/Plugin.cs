@@ -30,7 +30,7 @@ namespace DiscountyThai
         {
             OTL_FeatureTag.mark, OTL_FeatureTag.mkmk
         };
-        private static readonly FieldInfo ActiveFeatures =
+        internal static readonly FieldInfo ActiveFeatures =
             AccessTools.Field(typeof(TMP_Text), "m_ActiveFontFeatures");
         private static int _lastGlyphCount = -1;
 
@@ -464,13 +464,11 @@ namespace DiscountyThai
     [HarmonyPatch(typeof(TMP_Text), "LoadDefaultSettings")]
     static class Patch_LoadDefaultSettings
     {
-        private static readonly FieldInfo ActiveFeatures =
-            AccessTools.Field(typeof(TMP_Text), "m_ActiveFontFeatures");
         static void Postfix(TMP_Text __instance)
         {
             // Covers components created after the sweep, whose defaults would otherwise lack
             // mark/mkmk.
-            if (ActiveFeatures?.GetValue(__instance) is List<OTL_FeatureTag> af) Plugin.EnableMarkFeatures(af);
+            if (Plugin.ActiveFeatures?.GetValue(__instance) is List<OTL_FeatureTag> af) Plugin.EnableMarkFeatures(af);
         }
     }
 }
